@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Linq;
 using System.Web.Mvc;
 using Cyvolia.LinqCompiler.Gadget.Models;
+using EPiServer.CodeSamples.DdsSearch;
 using EPiServer.Data.Dynamic;
 using EPiServer.Shell.Gadgets;
 using EPiServer.Shell.Web;

@@ -1,3 +1,5 @@
+using EPiServer.CodeSamples.DdsSearch;
+
 namespace Cyvolia.LinqCompiler.Gadget.Models
 {
 	public class LinqSearch
