@@ -68,12 +68,22 @@ namespace Tests
             Assert.Equal(7, Search("store.Items<Comment>().Count();").Result.Data);
         }
 
+        [Fact]
+        public void ItemsWithoutTypeUsesTheStoreType()
+        {
+            var search = Search("store.Items().Take(2).ToList();");
+
+            Assert.Null(search.ErrorMessage);
+            Assert.Equal(new object[] { "c0", "c1" }, search.Result.Rows.Select(r => r["Name"]));
+        }
+
         [Theory]
         [InlineData("store.Items<Comment>().ToList();;", StoreName, "Thre must be exactly one ';' in the query, and it must be at the end")]
         [InlineData("store.Items<Comment>().Where(c => c.Rating > 4);", StoreName, "No execution method was found in the LINQ query.")]
         [InlineData("new int[0].ToList();", StoreName, "No linqprovider supplied")]
         [InlineData("store.Items<Missing>().ToList();", StoreName, "Type could not be found")]
         [InlineData("store.ItemsAsPropertyBag().ToList();", "No.Such.Store", "Store could not be found: No.Such.Store")]
+        [InlineData("store.Items<Comment>().Where(c => c.Ratin > 1).ToList();", StoreName, "Incorrect LINQ query: var linqQuery = store.Items<Comment>().Where(c => c.Ratin > 1).ToList();")]
         public void ErrorsAreShownInTheGadget(string query, string storeName, string message)
         {
             Assert.Equal(message, Search(query, storeName).ErrorMessage);

@@ -35,7 +35,7 @@ namespace EPiServer.CodeSamples.DdsSearch
 
                 // If no linqprovider specified, and storename ends with the provider type name, use it as the store name instead 
                 // to make it easier to create readable queries
-                if (storeName.EndsWith(typeName))
+                if (typeName == null || storeName.EndsWith(typeName))
                 {
                     typeName = storeName;
                 }
@@ -118,6 +118,11 @@ namespace EPiServer.CodeSamples.DdsSearch
             try
             {
                 var stopwatch = new Stopwatch();
+                if (results.CompiledAssembly == null)
+                {
+                    // under Mono a failed compile leaves no assembly, where .NET Framework throws FileNotFoundException
+                    throw new System.IO.FileNotFoundException();
+                }
                 var instance = results.CompiledAssembly.GetType("DynamicLinqExecutor");
                 var dynamicLinqExecutor = instance.GetConstructor(Type.EmptyTypes).Invoke(null);
 
