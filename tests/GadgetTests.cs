@@ -66,6 +66,7 @@ namespace Tests
         public void CountQueryGivesItsNumber()
         {
             Assert.Equal(7, Search("store.Items<Comment>().Count();").Result.Data);
+            Assert.Equal(2, Search("store.Items<Comment>().Count(c => c.Rating > 4);").Result.Data);
         }
 
         [Fact]
@@ -97,7 +98,9 @@ namespace Tests
             var search = (Cyvolia.LinqCompiler.Gadget.Models.LinqSearch)((ViewResult)controller.Search(index.LinqQuery, StoreName)).Model;
 
             Assert.Equal(5, search.Result.Rows.Count());
-            Assert.Equal("store.ett\nstore.tva", ((ContentResult)controller.Find("store.")).Content);
+            var find = (ContentResult)controller.Find("store.");
+            Assert.Equal("store.ett\nstore.tva", find.Content);
+            Assert.Equal("text/plain", find.ContentType);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.CodeDom.Compiler;
@@ -16,7 +17,7 @@ namespace EPiServer.CodeSamples.DdsSearch
     public class DynamicLinq
     {
         // cache for already found types
-        public static Dictionary<string, Type> _typeCache = new Dictionary<string, Type>();
+        public static ConcurrentDictionary<string, Type> _typeCache = new ConcurrentDictionary<string, Type>();
 
         public LinqResult ExecuteQuery(string storeName, string linq)
         {
@@ -65,7 +66,7 @@ namespace EPiServer.CodeSamples.DdsSearch
             var assembly = AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetType(typeName) != null).FirstOrDefault();
             if (assembly != null)
             {
-                _typeCache.Add(typeName, assembly.GetType(typeName));
+                _typeCache.TryAdd(typeName, assembly.GetType(typeName));
             }
         }
 
@@ -156,7 +157,9 @@ namespace EPiServer.CodeSamples.DdsSearch
         {
             if (excption.InnerException != null)
             {
-                return excption.InnerException;
+                // the gadgets show ArgumentException and SqlException; any other failure of the query is shown as one
+                return excption.InnerException is ArgumentException || excption.InnerException is System.Data.SqlClient.SqlException ? excption.InnerException
+                    : new ArgumentException(string.Format("Incorrect LINQ query: {0}", excption.InnerException.Message), excption.InnerException);
             }
             return new ArgumentException(string.Format("Incorrect LINQ query: {0}", linq));
         }
@@ -235,7 +238,7 @@ namespace EPiServer.CodeSamples.DdsSearch
             for (var i = lastIndex; i < split.Length; i++)
             {
                 cutOffPos -= split[i].Length;
-                if (i == split.Length - 1) cutOffPos--;
+                cutOffPos--;    // the dot before each piece
             }
 
             return linqQuery.Substring(0, cutOffPos) + ";";

@@ -54,7 +54,7 @@ namespace Cyvolia.LinqCompiler.Gadget.Controllers
 			lines[0] = q + "ett";
 			lines[1] = q + "tva";
 
-			return Content(string.Join("\n", lines));
+			return Content(string.Join("\n", lines), "text/plain");
 		}
 
 		private void AddStores()
