@@ -153,13 +153,13 @@ namespace EPiServer.CodeSamples.DdsSearch
             }
         }
 
-        private static Exception GetExecuteException(Exception excption, string linq)
+        private static Exception GetExecuteException(Exception exception, string linq)
         {
-            if (excption.InnerException != null)
+            if (exception.InnerException != null)
             {
                 // the gadgets show ArgumentException and SqlException; any other failure of the query is shown as one
-                return excption.InnerException is ArgumentException || excption.InnerException is System.Data.SqlClient.SqlException ? excption.InnerException
-                    : new ArgumentException(string.Format("Incorrect LINQ query: {0}", excption.InnerException.Message), excption.InnerException);
+                return exception.InnerException is ArgumentException || exception.InnerException is System.Data.SqlClient.SqlException ? exception.InnerException
+                    : new ArgumentException(string.Format("Incorrect LINQ query: {0}", exception.InnerException.Message), exception.InnerException);
             }
             return new ArgumentException(string.Format("Incorrect LINQ query: {0}", linq));
         }
