@@ -124,19 +124,19 @@ namespace EPiServer.CodeSamples.DdsSearch
                     // under Mono a failed compile leaves no assembly, where .NET Framework throws FileNotFoundException
                     throw new System.IO.FileNotFoundException();
                 }
-                var instance = results.CompiledAssembly.GetType("DynamicLinqExecutor");
-                var dynamicLinqExecutor = instance.GetConstructor(Type.EmptyTypes).Invoke(null);
+                var executorType = results.CompiledAssembly.GetType("DynamicLinqExecutor");
+                var dynamicLinqExecutor = executorType.GetConstructor(Type.EmptyTypes).Invoke(null);
 
                 // Get IQueryable with provider data 
                 stopwatch.Start();
-                var queryableResult = (IQueryable)instance.GetMethod("GetQuery").Invoke(dynamicLinqExecutor, new object[] { store });
+                var queryableResult = (IQueryable)executorType.GetMethod("GetQuery").Invoke(dynamicLinqExecutor, new object[] { store });
                 stopwatch.Stop();
                 var elapsedQueryBuilder = stopwatch.Elapsed;
                 stopwatch.Reset();                
                 
                 // Execute query
                 stopwatch.Start();
-                var queryResult = instance.GetMethod("Execute").Invoke(dynamicLinqExecutor, new object[] { store });
+                var queryResult = executorType.GetMethod("Execute").Invoke(dynamicLinqExecutor, new object[] { store });
                 stopwatch.Stop();
                 
                 return new LinqResult(store.StoreDefinition.AllMappings, queryResult, queryableResult, linq,
