@@ -97,7 +97,7 @@ namespace EPiServer.CodeSamples.DdsSearch
         }
 
         private static LinqResult ExecuteQuery(CSharpCodeProvider provider, string storeName,
-                                               string storeTypeName, string linq, string queryable, string executor)
+                                               string storeTypeName, string linq, string queryable, string resultType)
         {
             Type storeType;
             _typeCache.TryGetValue(storeTypeName, out storeType);
@@ -107,7 +107,7 @@ namespace EPiServer.CodeSamples.DdsSearch
             }
 
             var parameters = GetCompilerParameters();
-            var compiledClass = GetDynamicClass(queryable, executor, linq, storeType);
+            var compiledClass = GetDynamicClass(queryable, resultType, linq, storeType);
             var results = provider.CompileAssemblyFromSource(parameters, compiledClass);
 
             var store = GetStore(storeName, storeType);
@@ -165,7 +165,7 @@ namespace EPiServer.CodeSamples.DdsSearch
         }
 
         // Gets the class of which we will call the method GetQuery from
-        private static string GetDynamicClass(string queryable, string executor, string linq, Type storeType)
+        private static string GetDynamicClass(string queryable, string resultType, string linq, Type storeType)
         {
             return
                 @"using System;
@@ -181,10 +181,10 @@ namespace EPiServer.CodeSamples.DdsSearch
                         return (IQueryable)linqQuery;
                     }
 
-                    public " + executor + @" Execute(EPiServer.Data.Dynamic.DynamicDataStore store)
+                    public " + resultType + @" Execute(EPiServer.Data.Dynamic.DynamicDataStore store)
                     {
                         " + linq + @"
-                        return (" + executor + @")linqQuery;
+                        return (" + resultType + @")linqQuery;
                     }
                 }";
         }
